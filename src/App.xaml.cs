@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DralaVio
+{
+    public partial class App : Application
+    {
+    }
+}
