@@ -665,6 +665,8 @@ namespace DralaVio
 
 		private void btn_openCOMPORT_Click (object sender, RoutedEventArgs e)
 		{
+			SaveSettings ();
+			openSerialPort ();
 		}
 
 		private void btn_sendProg_Click (object sender, RoutedEventArgs e)
