@@ -689,6 +689,7 @@ namespace DralaVio
 
 		private void btn_write_Click (object sender, RoutedEventArgs e)
 		{
+			SendData (protocol.ADR_WRITE, (byte)cmb_adress.SelectedIndex, BitConverter.GetBytes (System.Convert.ToInt32 (txb_data.Text)));
 		}
 
 		private void btn_save_Click (object sender, RoutedEventArgs e)

@@ -42,6 +42,7 @@ namespace DralaVio
 
 		// Commands, sent as ASCII letters.
 		public const byte ADR_READ = 0x52;		// 'R'
+		public const byte ADR_WRITE = 0x57;		// 'W'
 		public const byte ADR_WRITE_ZERO = 0x5A;	// 'Z'
 		public const byte ADR_WRITE_FLAGS = 0x46;	// 'F'
 
