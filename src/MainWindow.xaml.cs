@@ -93,7 +93,7 @@ namespace DralaVio
 						Array.Copy (animatedY, 1, animatedY, 0, animatedY.Length - 1);
 						animatedY [animatedY.Length - 1] = System.Convert.ToDouble (lbl_Position.Content);
 						animatedDataSource.RaiseDataChanged ();
-						headerContents.Text = string.Format ("Position = {0:N2}", lbl_Position.Content);
+						headerContents.Text = string.Format ("Position = {0:N2}", System.Convert.ToDouble (lbl_Position.Content));
 					}
 				} catch (InvalidOperationException e) {
 
@@ -185,8 +185,8 @@ namespace DralaVio
 		{
 			sensors.Clear ();
 			sensors.Add (new SensorData ("SERIALNUMBER:", sensorParameter.serialnumber.ToString ()));
-			sensors.Add (new SensorData ("FIRMWARE:", sensorParameter.serialnumber.ToString ()));
-			sensors.Add (new SensorData ("LENGTH:", sensorParameter.gradient.ToString ()));
+			sensors.Add (new SensorData ("FIRMWARE:", sensorParameter.firmware.ToString ()));
+			sensors.Add (new SensorData ("LENGTH:", sensorParameter.length.ToString ()));
 			sensors.Add (new SensorData ("START:", sensorParameter.CH1_Start_Pos.ToString ()));
 			sensors.Add (new SensorData ("END:", sensorParameter.CH1_End_Pos.ToString ()));
 		}
@@ -333,6 +333,10 @@ namespace DralaVio
 					break;
 				}
 			}
+
+			// Frames that arrive together raise a single event, so the rest of the buffer is read here.
+			if (BluetoothPort.IsOpen && BluetoothPort.BytesToRead > 0)
+				Bluetooth_DataReceived (sender, e);
 		}
 
 		private void OnProgModeReached ()
@@ -694,7 +698,8 @@ namespace DralaVio
 
 		private void btn_save_Click (object sender, RoutedEventArgs e)
 		{
-			SendData (protocol.ADR_READ, (byte)cmb_adress.SelectedIndex);
+			// 0x53 is the ASCII 'S' save command, as sent by the Adjustment tab's Save.
+			SendData (0x53, (byte)cmb_adress.SelectedIndex);
 		}
 
 		private void btn_ChartClose_Click (object sender, RoutedEventArgs e)
