@@ -93,7 +93,7 @@ namespace DralaVio
 						Array.Copy (animatedY, 1, animatedY, 0, animatedY.Length - 1);
 						animatedY [animatedY.Length - 1] = System.Convert.ToDouble (lbl_Position.Content);
 						animatedDataSource.RaiseDataChanged ();
-						headerContents.Text = string.Format ("Position = {0:N2}", System.Convert.ToDouble (lbl_Position.Content));
+						headerContents.Text = string.Format ("Position = {0:N2}", animatedY [animatedY.Length - 1]);
 					}
 				} catch (InvalidOperationException e) {
 
