@@ -296,7 +296,7 @@ namespace DralaVio
 					Dispatcher.BeginInvoke (dataIn4, dif4.ToString (), x [1]);
 					break;
 
-				case (byte)protocol.CH1_REAL_TEMPER:
+				case protocol.CH1_REAL_TEMPER:
 					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
 					uint val = System.Convert.ToUInt32 (s, 16);
 					// Raw count times LSB, divided by 1000, e.g. 1000 counts gives 0.81 after
@@ -307,7 +307,7 @@ namespace DralaVio
 					Dispatcher.BeginInvoke (dataIn20, Math.Round (dif2, 2).ToString (), x [1]);
 					break;
 
-				case (byte)protocol.PIC_POWER:
+				case protocol.PIC_POWER:
 					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
 					uint val2 = System.Convert.ToUInt32 (s, 16);
 					// Same scaling as above, then times 8.05 plus 1, e.g. 1000 counts gives about
@@ -318,7 +318,7 @@ namespace DralaVio
 					Dispatcher.BeginInvoke (dataIn5, Math.Round (dif5, 2).ToString (), x [1]);
 					break;
 
-				case (byte)protocol.CH1_TEMPER_READ:
+				case protocol.CH1_TEMPER_READ:
 					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
 					uint val1 = System.Convert.ToUInt32 (s, 16);
 					// Temperature from the raw count: (V25 - count*LSB) / SLOPE + 25, e.g. 1775
@@ -426,7 +426,7 @@ namespace DralaVio
 
 		private void SendData (byte cmd, byte adr, byte[] data)
 		{
-			byte[] txBuffer = new byte[2 + 4];
+			byte[] txBuffer = new byte[protocol.PACKETSIZE];
 			txBuffer [0] = cmd;
 			txBuffer [1] = adr;
 			// The data array is sent in reverse order, so a little-endian BitConverter array goes
@@ -473,7 +473,7 @@ namespace DralaVio
 		private void OnClose (object sender, CancelEventArgs args)
 		{
 			ContinuouslyTimer.Stop ();
-			SendData (protocol.ADR_WRITE_FLAGS, (byte)protocol.TERMINATE_MODES);
+			SendData (protocol.ADR_WRITE_FLAGS, protocol.TERMINATE_MODES);
 			Thread.Sleep (500);
 			SaveSettings ();
 		}
@@ -686,9 +686,8 @@ namespace DralaVio
 
 		private void btn_read_Click (object sender, RoutedEventArgs e)
 		{
-			// 0x52 is the ASCII 'R' read command; the address is the index of the selected
-			// EEPROMData entry in the list.
-			SendData (0x52, (byte)cmb_adress.SelectedIndex);
+			// The address is the index of the selected EEPROMData entry in the list.
+			SendData (protocol.ADR_READ, (byte)cmb_adress.SelectedIndex);
 		}
 
 		private void btn_write_Click (object sender, RoutedEventArgs e)
@@ -775,7 +774,7 @@ namespace DralaVio
 		{
 			ContinuouslyTimer.Stop ();
 			// Sends TERMINATE_MODES to the sensor before the settings are saved.
-			SendData (protocol.ADR_WRITE_FLAGS, (byte)protocol.TERMINATE_MODES);
+			SendData (protocol.ADR_WRITE_FLAGS, protocol.TERMINATE_MODES);
 			SaveSettings ();
 		}
 
@@ -790,7 +789,7 @@ namespace DralaVio
 				ContinuouslyTimer.Stop ();
 				// Tells the sensor to leave its current mode; polling was stopped first so no "R?"
 				// follows it.
-				SendData (protocol.ADR_WRITE_FLAGS, (byte)protocol.TERMINATE_MODES);
+				SendData (protocol.ADR_WRITE_FLAGS, protocol.TERMINATE_MODES);
 				sensors.Add (new SensorData ("Bluetooth®:", "Disable"));
 			}
 		}
