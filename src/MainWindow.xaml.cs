@@ -84,7 +84,7 @@ namespace DralaVio
 			if (cmd == 0x3F) {
 				try {
 					position = System.Convert.ToInt32 (code);
-					lbl_Position.Content = (System.Convert.ToString (System.Convert.ToInt32 (code) / 1000.0));
+					lbl_Position.Content = System.Convert.ToString (position / 1000.0);
 					// The chart buffer is only shifted while the chart tab (index 2) is showing,
 					// so it pauses on other tabs.
 					if (tbc_Window.SelectedIndex == 2) {
@@ -99,7 +99,7 @@ namespace DralaVio
 
 				}
 			} else {
-				richTextBox1.AppendText (code.ToString () + ("\r"));
+				richTextBox1.AppendText (code + ("\r"));
 				richTextBox1.ScrollToEnd ();
 
 				switch (cmd) {
@@ -132,7 +132,7 @@ namespace DralaVio
 				case (byte) EEPROMData.MODELNR_1_4:
 					// Remove(4) needs at least four characters in code; the receive path sends
 					// five.
-					sensorParameter.modelnumber1_4 = code.ToString ().Remove (4);
+					sensorParameter.modelnumber1_4 = code.Remove (4);
 					// Four NUL characters mean an empty group in the model number, shown as a
 					// single space.
 					if (sensorParameter.modelnumber1_4 == ("\0\0\0\0")) {
@@ -142,7 +142,7 @@ namespace DralaVio
 					break;
 
 				case (byte) EEPROMData.MODELNR_5_8:
-					sensorParameter.modelnumber5_8 = code.ToString ().Remove (4);
+					sensorParameter.modelnumber5_8 = code.Remove (4);
 					if (sensorParameter.modelnumber5_8 == ("\0\0\0\0")) {
 						sensorParameter.modelnumber5_8 = " ";
 					}
@@ -150,7 +150,7 @@ namespace DralaVio
 					break;
 
 				case (byte) EEPROMData.MODELNR_9_12:
-					sensorParameter.modelnumber9_12 = code.ToString ().Remove (4);
+					sensorParameter.modelnumber9_12 = code.Remove (4);
 					if (sensorParameter.modelnumber9_12 == ("\0\0\0\0")) {
 						sensorParameter.modelnumber9_12 = " ";
 					}
@@ -158,7 +158,7 @@ namespace DralaVio
 					break;
 
 				case (byte) EEPROMData.MODELNR_13_16:
-					sensorParameter.modelnumber13_16 = code.ToString ().Remove (4);
+					sensorParameter.modelnumber13_16 = code.Remove (4);
 					if (sensorParameter.modelnumber13_16 == ("\0\0\0\0")) {
 						sensorParameter.modelnumber13_16 = " ";
 					}
@@ -166,7 +166,7 @@ namespace DralaVio
 					break;
 
 				case (byte) EEPROMData.MODELNR_17_20:
-					sensorParameter.modelnumber17_20 = code.ToString ().Substring (0, 3);
+					sensorParameter.modelnumber17_20 = code.Substring (0, 3);
 					if (sensorParameter.modelnumber17_20 == ("\0\0\0")) {
 						sensorParameter.modelnumber17_20 = " ";
 					}
@@ -193,13 +193,13 @@ namespace DralaVio
 
 		private void OnByteReceived (string code)
 		{
-			richTextBox1.AppendText (code.ToString () + ("\r"));
+			richTextBox1.AppendText (code + ("\r"));
 		}
 
 		/// <summary>
 		/// Occurs when a serial data receive event arrives.  Processes data bytes 
 		/// from the serial port. Six-byte packets (protocol.PACKETSIZE) are assembled
-		/// and invokeed on OnDataReceived.  Other bytes bypass the onDataReceived
+		/// and invoked on OnDataReceived.  Other bytes bypass the OnDataReceived
 		/// method and go straight to OnByteReceived.
 		/// </summary>
 		private void Bluetooth_DataReceived (object sender, SerialDataReceivedEventArgs e)
@@ -279,7 +279,7 @@ namespace DralaVio
 					// Bytes 2 to 6 are taken as characters, so five characters are passed on;
 					// OnDataReceived keeps only the first four, or three for the last group.
 					for (int k = 2; k < (2 + 5); k++) {
-						s += System.Convert.ToString (((char)System.Convert.ToInt32 (x [k].ToString ("X2"), 16)));
+						s += (char) x [k];
 					}
 
 					DataReceived dataIn2 = OnDataReceived;
@@ -370,7 +370,6 @@ namespace DralaVio
 			// reads.
 			ContinuouslyTimer.Stop ();
 			UpdateProgressBarDelegate updPbDel1 = new UpdateProgressBarDelegate (progressBar2.SetValue);
-			UpdateProgressBarDelegate updPbDel2 = new UpdateProgressBarDelegate (progressBar1.SetValue);
 			sensors.Clear ();
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.SERIALNR);
@@ -445,12 +444,11 @@ namespace DralaVio
 
 		private void InitializeControlValues ()
 		{
-			cmb_port.Text = BluetoothSettings.Port.ToString ();
+			cmb_port.Text = BluetoothSettings.Port;
 		}
 
 		private void bw_DoWork (object sender, DoWorkEventArgs e)
 		{
-			// CODE FOR PROCESSING/TIMING THAT TAKES
 			BackgroundWorker worker = sender as BackgroundWorker;
 
 			for (int i = 1; i <= 10; i++) {
