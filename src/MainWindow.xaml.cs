@@ -211,44 +211,44 @@ namespace DralaVio
 
 			int data;
 			byte i = 0;
-			byte[] x = new byte[8];
+			byte[] frame = new byte[8];
 
 			// Reads one byte at a time until a frame ends: a three-byte frame starting with 0x06
 			// and ending in 0x0D, or a 0x0D at position PACKETSIZE+1. More than eight bytes
 			// without either ending drops the frame.
 			do {
-				if (i >= x.Length) {
+				if (i >= frame.Length) {
 					return;
 				}
 
 				data = BluetoothPort.ReadByte ();
-				x [i] = (byte) (data);
+				frame [i] = (byte) (data);
 				i++;
 
 				// Short acknowledge frame: 0x06, one byte, then 0x0D. It ends before the full
 				// packet length is reached.
-				if (i == 0x03 && data == 0x0D && x[0] == 0x06) {
+				if (i == 0x03 && data == 0x0D && frame[0] == 0x06) {
 					break;
 				}
 			} while (!(data == 0x0D && i == protocol.PACKETSIZE+0x01));
 
 			// Seven-byte text frame ending in 0x0D that the sensor sends on connect; it starts
 			// reading the stored data on the UI thread.
-			if ((x[0] == 0x4C) && (x[1] == 0x49) && (x[2] == 0x4E) && (x[3] == 0x4B) && (x[4] == 0x45) && (x[5] == 0x44) && (x[6] == 0x0D)) {
+			if ((frame[0] == 0x4C) && (frame[1] == 0x49) && (frame[2] == 0x4E) && (frame[3] == 0x4B) && (frame[4] == 0x45) && (frame[5] == 0x44) && (frame[6] == 0x0D)) {
 				ProgModeReached del1 = OnProgModeReached;
 				this.Dispatcher.BeginInvoke (del1);
-			} else if (x [0] == 0x06) {
-				ByteReceived ss = OnByteReceived;
-				Dispatcher.BeginInvoke (ss, "ACK");
-			} else if (x [0] == 0x15) {
-				ByteReceived ss = OnByteReceived;
-				Dispatcher.BeginInvoke (ss, "NAK");
+			} else if (frame [0] == 0x06) {
+				ByteReceived byteIn = OnByteReceived;
+				Dispatcher.BeginInvoke (byteIn, "ACK");
+			} else if (frame [0] == 0x15) {
+				ByteReceived byteIn = OnByteReceived;
+				Dispatcher.BeginInvoke (byteIn, "NAK");
 			} else {
 				dataReceived = dataReceived + 1;
 
 				// Byte 0 is the frame header and byte 1 the address; bytes 2 to 5 hold the value,
 				// most significant byte first.
-				switch (x [1]) {
+				switch (frame [1]) {
 
 				case (byte)EEPROMData.FIRMWARE:
 				case (byte)EEPROMData.SERIALNR:
@@ -262,10 +262,10 @@ namespace DralaVio
 				case (byte)EEPROMData.CH1_REVERS:
 				// The four value bytes are joined as hex and parsed as one unsigned number, e.g.
 				// 00 00 30 39 gives "00003039" = 12345.
-				s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
+				s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", frame [2], frame [3], frame [4], frame [5]);
 					uint dif1 = System.Convert.ToUInt32 (s, 16);
 					DataReceived dataIn1 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn1, dif1.ToString (), x [1]);
+					Dispatcher.BeginInvoke (dataIn1, dif1.ToString (), frame [1]);
 					// Pauses the reader thread for 50 ms after each stored value before the next
 					// frame is read.
 					Thread.Sleep (50);
@@ -279,54 +279,54 @@ namespace DralaVio
 					// Bytes 2 to 6 are taken as characters, so five characters are passed on;
 					// OnDataReceived keeps only the first four, or three for the last group.
 					for (int k = 2; k < (2 + 5); k++) {
-						s += (char) x [k];
+						s += (char) frame [k];
 					}
 
 					DataReceived dataIn2 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn2, s, x [1]);
+					Dispatcher.BeginInvoke (dataIn2, s, frame [1]);
 					break;
 
 				case 0x3F:
-					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
+					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", frame [2], frame [3], frame [4], frame [5]);
 					// Parsed as signed, so a value with the top bit set arrives as a negative
 					// position.
 					int dif4 = System.Convert.ToInt32 (s, 16);
 
 					DataReceived dataIn4 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn4, dif4.ToString (), x [1]);
+					Dispatcher.BeginInvoke (dataIn4, dif4.ToString (), frame [1]);
 					break;
 
 				case protocol.CH1_REAL_TEMPER:
-					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
+					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", frame [2], frame [3], frame [4], frame [5]);
 					uint val = System.Convert.ToUInt32 (s, 16);
 					// Raw count times LSB, divided by 1000, e.g. 1000 counts gives 0.81 after
 					// rounding.
 					double dif2 = (val) * LSB / 1000.0;
 
 					DataReceived dataIn20 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn20, Math.Round (dif2, 2).ToString (), x [1]);
+					Dispatcher.BeginInvoke (dataIn20, Math.Round (dif2, 2).ToString (), frame [1]);
 					break;
 
 				case protocol.PIC_POWER:
-					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
+					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", frame [2], frame [3], frame [4], frame [5]);
 					uint val2 = System.Convert.ToUInt32 (s, 16);
 					// Same scaling as above, then times 8.05 plus 1, e.g. 1000 counts gives about
 					// 7.49.
 					double dif5 = ((val2) * LSB) / 1000.0*8.05+1;
 
 					DataReceived dataIn5 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn5, Math.Round (dif5, 2).ToString (), x [1]);
+					Dispatcher.BeginInvoke (dataIn5, Math.Round (dif5, 2).ToString (), frame [1]);
 					break;
 
 				case protocol.CH1_TEMPER_READ:
-					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", x [2], x [3], x [4], x [5]);
+					s = string.Format ("{0:X2}{1:X2}{2:X2}{3:X2}", frame [2], frame [3], frame [4], frame [5]);
 					uint val1 = System.Convert.ToUInt32 (s, 16);
 					// Temperature from the raw count: (V25 - count*LSB) / SLOPE + 25, e.g. 1775
 					// counts gives about 25.0.
 					double dif3 = (V25-val1 * LSB) / SLOPE + 25;
 
 					DataReceived dataIn3 = OnDataReceived;
-					Dispatcher.BeginInvoke (dataIn3, Math.Round (dif3, 2).ToString (), x [1]);
+					Dispatcher.BeginInvoke (dataIn3, Math.Round (dif3, 2).ToString (), frame [1]);
 					break;
 
 				default:
@@ -363,7 +363,7 @@ namespace DralaVio
 		{
 			const int SPACE_TIME = 50;
 			const int RECV_TIME = 200;
-			double btn_count = 0.0;
+			double progress = 0.0;
 			progressBar1.Value = 0;
 
 			// Position polling is stopped so that "R?" requests don't interleave with the EEPROM
@@ -374,38 +374,38 @@ namespace DralaVio
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.SERIALNR);
 			Thread.Sleep (RECV_TIME);
-			btn_count += 20;
+			progress += 20;
 			// The progress bar goes up by 20 per item, five items reaching 100.
-			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background, new object[] { ProgressBar.ValueProperty, btn_count });
+			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background, new object[] { ProgressBar.ValueProperty, progress });
 			Thread.Sleep (SPACE_TIME);
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.FIRMWARE);
 			Thread.Sleep (RECV_TIME);
-			btn_count += 20;
+			progress += 20;
 			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background,
-							new object[] { ProgressBar.ValueProperty, btn_count });
+							new object[] { ProgressBar.ValueProperty, progress });
 			Thread.Sleep (SPACE_TIME);
 
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.STROKE);
 			Thread.Sleep (RECV_TIME);
-			btn_count += 20;
+			progress += 20;
 			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background,
-							new object[] { ProgressBar.ValueProperty, btn_count });
+							new object[] { ProgressBar.ValueProperty, progress });
 			Thread.Sleep (SPACE_TIME);
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.END_POS);
 			Thread.Sleep (RECV_TIME);
-			btn_count += 20;
+			progress += 20;
 			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background,
-							new object[] { ProgressBar.ValueProperty, btn_count });
+							new object[] { ProgressBar.ValueProperty, progress });
 			Thread.Sleep (SPACE_TIME);
 
 			SendData (protocol.ADR_READ, (byte)EEPROMData.START_POS);
 			Thread.Sleep (RECV_TIME);
-			btn_count += 20;
+			progress += 20;
 			this.Dispatcher.Invoke (updPbDel1, System.Windows.Threading.DispatcherPriority.Background,
-							new object[] { ProgressBar.ValueProperty, btn_count });
+							new object[] { ProgressBar.ValueProperty, progress });
 			Thread.Sleep (SPACE_TIME);
 
 			ContinuouslyTimer.Start ();
@@ -520,7 +520,7 @@ namespace DralaVio
 		/// </summary>
 		private bool openCOMPort ()
 		{
-			bool ss = false;
+			bool failed = false;
 			// If the port is open, close it.
 			if (BluetoothPort.IsOpen == true)
 				BluetoothPort.Close ();
@@ -537,11 +537,11 @@ namespace DralaVio
 					SendProg ();
 				} catch (Exception e) {
 					MessageBox.Show (e.Message);
-					ss = true;
+					failed = true;
 				}
 			}
 
-			if (ss == false) {
+			if (failed == false) {
 				this.Dispatcher.BeginInvoke (new Action (() => {
 					Item0.Text = ("COM Port open.");
 				}));
@@ -553,7 +553,7 @@ namespace DralaVio
 
 			// Cancels the connect loop in bw_DoWork after this attempt.
 			bw.CancelAsync ();
-			return ss;
+			return failed;
 		}
 
 		/// <summary>
