@@ -91,7 +91,7 @@ namespace DralaVio
 						// Moves every sample one place left and puts the newest value at the end,
 						// keeping 500 samples visible.
 						Array.Copy (animatedY, 1, animatedY, 0, animatedY.Length - 1);
-						animatedY [animatedY.Length - 1] = System.Convert.ToDouble (lbl_Position.Content);
+						animatedY [animatedY.Length - 1] = position / 1000.0;
 						animatedDataSource.RaiseDataChanged ();
 						headerContents.Text = string.Format ("Position = {0:N2}", animatedY [animatedY.Length - 1]);
 					}
